@@ -190,13 +190,8 @@ namespace RoR2
     {
         public MultiShopController serverMultiShopController;
         public UniquePickup pickup = new(PickupIndex.none);
-        public bool hidden;
 
-        public void SetPickup(UniquePickup newPickup, bool newHidden)
-        {
-            pickup = newPickup;
-            hidden = newHidden;
-        }
+        public void SetPickup(UniquePickup newPickup, bool newHidden) => pickup = newPickup;
     }
 
     /// <summary>

@@ -170,17 +170,16 @@ namespace UnityEngine
         public static Shader Find(string name) => new() { name = name };
     }
 
+    // Nothing renders here, so a material only takes its settings.
     public sealed class Material : Object
     {
-        private readonly Dictionary<string, Color> colors = new();
+        public Color color;
 
         public Material(Shader shader) { }
 
-        public Color color { get => colors["_Color"]; set => colors["_Color"] = value; }
-
         public bool HasProperty(string name) => name == "_Color" || name == "_EmissionColor";
         public void EnableKeyword(string keyword) { }
-        public void SetColor(string name, Color value) => colors[name] = value;
+        public void SetColor(string name, Color value) { }
     }
 
     public sealed class Texture2D : Object
@@ -214,9 +213,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture };
     }
 
     public sealed class TextMesh : Component
