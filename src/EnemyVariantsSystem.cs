@@ -70,8 +70,8 @@ namespace EquationInvasion
             {
                 float angle = i * Mathf.PI * 0.5f;
                 float radius = kind == MathEnemyKind.Eigen ? 1.8f : 0.9f;
-                var p = MathVisuals.Cuboid(orbit, new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius), new Vector3(0.1f, 0.1f, 0.58f), color, "Equation_Particle");
-                p.transform.localRotation = Quaternion.Euler(15f, angle * Mathf.Rad2Deg, 20f);
+                var particle = MathVisuals.Cuboid(orbit, new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius), new Vector3(0.1f, 0.1f, 0.58f), color, "Equation_Particle");
+                particle.transform.localRotation = Quaternion.Euler(15f, angle * Mathf.Rad2Deg, 20f);
             }
 
             // The first pulse comes 10 s (Eigen) or 8 s (others) after conversion. After that the
@@ -90,8 +90,8 @@ namespace EquationInvasion
             if (!UnityEngine.Networking.NetworkServer.active) return;
             if (Time.fixedTime < nextPulse) return;
 
-            float warning = Kind switch { MathEnemyKind.Eigen => 12f, MathEnemyKind.Integral => 9f, _ => 8f };
-            nextPulse = Time.fixedTime + warning;
+            float interval = Kind switch { MathEnemyKind.Eigen => 12f, MathEnemyKind.Integral => 9f, _ => 8f };
+            nextPulse = Time.fixedTime + interval;
             float baseRadius = Kind == MathEnemyKind.Eigen ? 12f : 7.5f;
 
             var blast = new BlastAttack

@@ -35,7 +35,7 @@ namespace EquationInvasion
         /// <summary>
         /// Starts at int.MinValue, so the first scene always counts as new.
         /// </summary>
-        private int lastBazaarScene = int.MinValue;
+        private int lastSceneHandle = int.MinValue;
 
         private void Awake()
         {
@@ -70,9 +70,9 @@ namespace EquationInvasion
         {
             // Forces a scan on the first Update of the new scene.
             nextScan = 0f;
-            if (newScene.handle != lastBazaarScene)
+            if (newScene.handle != lastSceneHandle)
             {
-                lastBazaarScene = newScene.handle;
+                lastSceneHandle = newScene.handle;
                 // Allows one Bazaar restock per scene.
                 shopStocked = false;
             }
@@ -110,9 +110,9 @@ namespace EquationInvasion
                 if (riemann > 0) stats.attackSpeedMultAdd -= LunarItem.AttackSpeedPenalty(riemann);
             }
 
-            var data = sender.GetComponent<MathEnemy>();
-            if (data == null) return;
-            switch (data.Kind)
+            var variant = sender.GetComponent<MathEnemy>();
+            if (variant == null) return;
+            switch (variant.Kind)
             {
                 // Each value adds to the stat multiplier. For example, +0.22 gives 22% more move
                 // speed.

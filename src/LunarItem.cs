@@ -91,10 +91,10 @@ namespace EquationInvasion
             if (attacker.teamComponent == null || report.victimBody.teamComponent == null || attacker.teamComponent.teamIndex == report.victimBody.teamComponent.teamIndex) return;
             if (Count(attacker) <= 0) return;
 
-            var data = attacker.GetComponent<RiemannAccumulator>();
+            var accumulator = attacker.GetComponent<RiemannAccumulator>();
             // The accumulator is added lazily on the first qualifying hit.
-            if (data == null) data = attacker.gameObject.AddComponent<RiemannAccumulator>();
-            data.Record(report.damageDealt);
+            if (accumulator == null) accumulator = attacker.gameObject.AddComponent<RiemannAccumulator>();
+            accumulator.Record(report.damageDealt);
         }
 
         private static Sprite LoadIcon()
