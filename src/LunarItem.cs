@@ -37,24 +37,24 @@ namespace EquationInvasion
 
         public static void Register()
         {
-            LanguageAPI.Add("EQUATION_INVASION_RIEMANN_NAME", "Riemann's Revenge");
-            LanguageAPI.Add("EQUATION_INVASION_RIEMANN_PICKUP", "Integrate damage over time, then unleash it all at once. But your attacks are slower.");
-            LanguageAPI.Add("EQUATION_INVASION_RIEMANN_DESC",
+            LanguageAPI.Add(ItemToken + "_NAME", "Riemann's Revenge");
+            LanguageAPI.Add(ItemToken + "_PICKUP", "Integrate damage over time, then unleash it all at once. But your attacks are slower.");
+            LanguageAPI.Add(ItemToken + "_DESC",
                 "For each <style=cIsDamage>6-second interval</style> after your first hit, accumulate direct hit damage (<style=cIsUtility>A = sum of damage dealt</style>). " +
                 "At the end of the interval, unleash a <style=cIsDamage>16m blast</style> dealing <style=cIsDamage>50% of accumulated damage</style> <style=cStack>(+15 percentage points and +4m radius per stack)</style>. " +
                 "<style=cIsHealth>Reduce attack speed by 15%</style> <style=cStack>(+15 percentage points per stack, penalty capped at 70%)</style>. " +
                 "Blast damage cannot trigger other on-hit items or re-enter the sum.");
-            LanguageAPI.Add("EQUATION_INVASION_RIEMANN_LORE",
+            LanguageAPI.Add(ItemToken + "_LORE",
                 "The professor promised an integral was simply the area under a curve. Newt asked how much area lay beneath a mountain of corpses. " +
                 "\n\nIntegral_0^6 D(t) dt = sum(d_i)." +
                 "\n\nThere was a long silence, followed by a very bright explosion.");
 
             var customItem = new CustomItem(
                 "EquationInvasion_RiemannsRevenge",
-                "EQUATION_INVASION_RIEMANN_NAME",
-                "EQUATION_INVASION_RIEMANN_DESC",
-                "EQUATION_INVASION_RIEMANN_LORE",
-                "EQUATION_INVASION_RIEMANN_PICKUP",
+                ItemToken + "_NAME",
+                ItemToken + "_DESC",
+                ItemToken + "_LORE",
+                ItemToken + "_PICKUP",
                 LoadIcon(),
                 MakePickupModel(),
                 new[] { ItemTag.Damage, ItemTag.OnKillEffect },
