@@ -72,12 +72,12 @@ namespace EquationInvasion
 
         public static void EnableDamageTracking()
         {
-            RoR2.GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
+            GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
         }
 
         public static void DisableDamageTracking()
         {
-            RoR2.GlobalEventManager.onServerDamageDealt -= OnServerDamageDealt;
+            GlobalEventManager.onServerDamageDealt -= OnServerDamageDealt;
         }
 
         private static void OnServerDamageDealt(DamageReport report)
@@ -150,18 +150,18 @@ namespace EquationInvasion
         public static bool TryStockOneBazaarBud()
         {
             if (!UnityEngine.Networking.NetworkServer.active || Def == null || Def.itemIndex == ItemIndex.None) return false;
-            var index = RoR2.PickupCatalog.FindPickupIndex(Def.itemIndex);
-            if (index == RoR2.PickupIndex.none) return false;
-            foreach (var terminal in Object.FindObjectsOfType<RoR2.ShopTerminalBehavior>())
+            var index = PickupCatalog.FindPickupIndex(Def.itemIndex);
+            if (index == PickupIndex.none) return false;
+            foreach (var terminal in Object.FindObjectsOfType<ShopTerminalBehavior>())
             {
                 // Only the first available terminal is restocked. The other Lunar Buds stay as
                 // they are.
                 if (!terminal || !terminal.gameObject.name.StartsWith("LunarShopTerminal")) continue;
-                var purchase = terminal.GetComponent<RoR2.PurchaseInteraction>();
+                var purchase = terminal.GetComponent<PurchaseInteraction>();
                 if (purchase == null || !purchase.available) continue;
                 try
                 {
-                    terminal.SetPickup(new RoR2.UniquePickup(index), false);
+                    terminal.SetPickup(new UniquePickup(index), false);
                     EquationInvasionPlugin.Log.LogInfo("Stocked Riemann's Revenge in Newt's Bazaar.");
                     return true;
                 }
