@@ -40,7 +40,7 @@ namespace EquationInvasion.Example
             player.inventory.GiveItem(ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex("EquationInvasion_RiemannsRevenge")), 1);
 
             for (int i = 0; i < 3; i++)
-                golem.healthComponent.TakeDamage(new DamageInfo { damage = 12f, attacker = player.gameObject, inflictor = player.gameObject, position = golem.corePosition, procCoefficient = 1f });
+                golem.healthComponent.TakeDamage(new DamageInfo { damage = 12f, attacker = player.gameObject, procCoefficient = 1f });
             Time.Advance(13f);
 
             foreach (var body in UnityEngine.Object.FindObjectsOfType<CharacterBody>())

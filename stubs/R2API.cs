@@ -21,8 +21,7 @@ namespace R2API
             ItemDef = new ItemDef
             {
                 name = name, nameToken = nameToken, descriptionToken = descriptionToken, loreToken = loreToken, pickupToken = pickupToken,
-                pickupIconSprite = pickupIconSprite, pickupModelPrefab = pickupModelPrefab, tags = tags, tier = tier,
-                hidden = hidden, canRemove = canRemove, unlockableDef = unlockableDef
+                pickupIconSprite = pickupIconSprite, pickupModelPrefab = pickupModelPrefab, tags = tags, tier = tier
             };
         }
 

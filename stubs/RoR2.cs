@@ -69,9 +69,7 @@ namespace RoR2
     public sealed class DamageInfo
     {
         public float damage, procCoefficient;
-        public GameObject attacker, inflictor;
-        public Vector3 position;
-        public bool crit;
+        public GameObject attacker;
     }
 
     public sealed class DamageReport
@@ -108,7 +106,7 @@ namespace RoR2
                 if (!body.healthComponent.alive || body.teamComponent.teamIndex == teamIndex || distance > radius) continue;
                 if (attackerFiltering == AttackerFiltering.NeverHitSelf && body.gameObject == attacker) continue;
                 float falloff = falloffModel == FalloffModel.Linear ? 1f - distance / radius : 1f;
-                body.healthComponent.TakeDamage(new DamageInfo { damage = baseDamage * falloff, attacker = attacker, inflictor = inflictor, position = position, procCoefficient = procCoefficient, crit = crit });
+                body.healthComponent.TakeDamage(new DamageInfo { damage = baseDamage * falloff, attacker = attacker, procCoefficient = procCoefficient });
             }
         }
     }
@@ -136,8 +134,6 @@ namespace RoR2
         public ItemTag[] tags;
         public Sprite pickupIconSprite;
         public GameObject pickupModelPrefab;
-        public bool hidden, canRemove;
-        public UnlockableDef unlockableDef;
         public ItemIndex itemIndex = ItemIndex.None;
     }
 
